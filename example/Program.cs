@@ -71,73 +71,51 @@ public static class Program
     }
 
     // Each command is the call a menu makes.
+    private static readonly Dictionary<string, Action<AmongUsClient, string[]>> Commands = new Dictionary<string, Action<AmongUsClient, string[]>>
+    {
+        ["create"] = (c, a) => c.StartCoroutine(c.CoCreateOnlineGame()),
+        ["join"] = (c, a) => c.StartCoroutine(c.CoJoinOnlineGameFromCode(int.Parse(a[1]), true)),
+        ["info"] = (c, a) => c.StartCoroutine(c.CoFindGameInfoFromCode(int.Parse(a[1]), (r, t) => Console.WriteLine(r == null ? "No such game" : $"Game {r.Game.GameId} at {r.Game.IPString}:{r.Game.Port}, {r.Game.QuickChat}"))),
+        ["infojoin"] = (c, a) => c.StartCoroutine(c.CoFindGameInfoFromCodeAndJoin(int.Parse(a[1]))),
+        ["public"] = (c, a) => c.StartCoroutine(c.CoJoinOnlinePublicGame(int.Parse(a[1]), a[2], ushort.Parse(a[3]))),
+        ["find"] = (c, a) => c.StartCoroutine(c.CoFindGame()),
+        ["local"] = (c, a) => Host(c, NetworkModes.LocalGame, "OnlineGame"),
+        ["freeplay"] = (c, a) => Host(c, NetworkModes.FreePlay, "Tutorial"),
+        ["start"] = (c, a) => c.StartGame(),
+        ["kick"] = (c, a) => c.KickNotJoinedPlayers(),
+        ["check"] = (c, a) => c.CheckOnlinePermissions(() => Console.WriteLine("Online permissions: success"), null, null),
+        ["exit"] = (c, a) => c.ExitGame(DisconnectReasons.ExitGame),
+        ["status"] = (c, a) => Status(c),
+        ["quit"] = (c, a) =>
+        {
+            c.DisconnectInternal(DisconnectReasons.ExitGame, null);
+            Environment.Exit(0);
+        },
+    };
+
     public static void Command(AmongUsClient client, string line)
     {
-        string[] a = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        switch (a.FirstOrDefault())
-        {
-            case "create":
-                client.StartCoroutine(client.CoCreateOnlineGame());
-                break;
-            case "join":
-                client.StartCoroutine(client.CoJoinOnlineGameFromCode(int.Parse(a[1]), true));
-                break;
-            case "info":
-                client.StartCoroutine(client.CoFindGameInfoFromCode(int.Parse(a[1]), (response, token) => Console.WriteLine(response == null ? "No such game" : $"Game {GameCode.IntToGameName(response.Game.GameId)} ({response.Game.GameId}) at {response.Game.IPString}:{response.Game.Port}, {response.Game.QuickChat}")));
-                break;
-            case "infojoin":
-                client.StartCoroutine(client.CoFindGameInfoFromCodeAndJoin(int.Parse(a[1])));
-                break;
-            case "public":
-                client.StartCoroutine(client.CoJoinOnlinePublicGame(int.Parse(a[1]), a[2], ushort.Parse(a[3])));
-                break;
-            case "find":
-                client.StartCoroutine(client.CoFindGame());
-                break;
-            case "local":
-            case "freeplay":
-                client.NetworkMode = a[0] == "local" ? NetworkModes.LocalGame : NetworkModes.FreePlay;
-                client.OnlineScene = a[0] == "local" ? "OnlineGame" : "Tutorial";
-                client.MainMenuScene = "MainMenu";
-                client.SetEndpoint(ServerManager.Instance.UdpNetAddress, ServerManager.Instance.UdpNetPort, false);
-                client.Connect(MatchMakerModes.HostAndClient, null);
-                break;
-            case "start":
-                client.StartGame();
-                break;
-            case "kick":
-                client.KickNotJoinedPlayers();
-                break;
-            case "check":
-                client.CheckOnlinePermissions(() => Console.WriteLine("Online permissions: success"), null, null);
-                break;
-            case "exit":
-                client.ExitGame(DisconnectReasons.ExitGame);
-                break;
-            case "status":
-                Status(client);
-                break;
-            case "quit":
-                client.DisconnectInternal(DisconnectReasons.ExitGame, null);
-                Environment.Exit(0);
-                break;
-        }
+        string[] args = line.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        Commands.GetValueOrDefault(args.FirstOrDefault() ?? "", (c, a) => Console.WriteLine("Unknown command"))(client, args);
+    }
+
+    // A game hosted on the server with the host giving player ids.
+    private static void Host(AmongUsClient client, NetworkModes mode, string scene)
+    {
+        client.NetworkMode = mode;
+        client.OnlineScene = scene;
+        client.SetEndpoint(ServerManager.Instance.UdpNetAddress, ServerManager.Instance.UdpNetPort, false);
+        client.Connect(MatchMakerModes.HostAndClient, null);
     }
 
     private static void Status(AmongUsClient client)
     {
         var stats = DataManager.Player.Stats;
-        Console.WriteLine($"Scene {SceneManager.GetActiveScene().name}, game {GameCode.IntToGameName(client.GameId)} ({client.GameId}), client {client.ClientId}, host {client.HostId}, {client.GameState}, {client.NetworkMode}");
-        foreach (var player in GameData.Instance ? GameData.Instance.AllPlayers : new List<NetworkedPlayerInfo>())
-        {
-            var control = player.Object;
-            string role = player.Role == null ? "no role" : player.Role.IsImpostor ? "Impostor" : "Crewmate";
-            Console.WriteLine($"  player {player.PlayerId} {player.PlayerName} (client {player.ClientId}): {role}, tasks {string.Join(",", player.Tasks)}, at {(control ? control.transform.position.ToString() : "-")}");
-        }
-        if (ShipStatus.Instance)
-            Console.WriteLine("  ship " + ShipStatus.Instance.name);
         var inventory = InventoryManager.Instance;
-        Console.WriteLine($"XP {stats.Xp}/{stats.XpForNextLevel}, level {stats.Level}, beans {inventory.UnusedBeans}, pods {string.Join(",", inventory.Pods.Select(p => p.Key + ":" + p.Value))}, ban points {DataManager.Player.Ban.BanPoints}");
+        Console.WriteLine($"Scene {SceneManager.GetActiveScene().name}, game {GameCode.IntToGameName(client.GameId)} ({client.GameId}), client {client.ClientId}, host {client.HostId}, {client.GameState}, ship {(ShipStatus.Instance ? ShipStatus.Instance.name : "-")}");
+        foreach (var p in GameData.Instance ? GameData.Instance.AllPlayers : new List<NetworkedPlayerInfo>())
+            Console.WriteLine($"  player {p.PlayerId} {p.PlayerName} (client {p.ClientId}): {(p.Role == null ? "-" : p.Role.IsImpostor ? "Impostor" : "Crewmate")}, tasks {string.Join(",", p.Tasks)}, at {(p.Object ? p.Object.transform.position.ToString() : "-")}");
+        Console.WriteLine($"XP {stats.Xp}/{stats.XpForNextLevel}, level {stats.Level}, beans {inventory.UnusedBeans}, pods {string.Join(",", inventory.Pods)}, ban points {DataManager.Player.Ban.BanPoints}");
     }
 
     public static void Main(string[] args)

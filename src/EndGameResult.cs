@@ -19,11 +19,11 @@ public class EndGameResult
 
     public EndGameResult(GameOverReason reason, bool showAd, ProgressionManager.XpGrantResult xp, ProgressionManager.CurrencyGrantResult beans, ProgressionManager.CurrencyGrantResult pods)
     {
-        this.GameOverReason = reason;
-        this.ShowAd = showAd;
-        this.XpGrantResult = xp;
-        this.BeansGrantResult = beans;
-        this.PodsGrantResult = pods;
+        GameOverReason = reason;
+        ShowAd = showAd;
+        XpGrantResult = xp;
+        BeansGrantResult = beans;
+        PodsGrantResult = pods;
     }
 }
 
@@ -35,9 +35,9 @@ public class CachedPlayerData
 
     public CachedPlayerData(NetworkedPlayerInfo player)
     {
-        this.PlayerName = player.PlayerName;
-        this.Outfit = player.DefaultOutfit;
-        this.IsImpostor = player.Role != null && player.Role.IsImpostor;
+        PlayerName = player.PlayerName;
+        Outfit = player.DefaultOutfit;
+        IsImpostor = player.Role != null && player.Role.IsImpostor;
     }
 }
 
@@ -73,7 +73,7 @@ public class InventoryManager : DestroyableSingleton<InventoryManager>
     public void ChangePodCount(string podId, int delta)
     {
         if (delta != 0)
-            this.Pods[podId] = this.Pods.GetValueOrDefault(podId) + delta;
+            Pods[podId] = Pods.GetValueOrDefault(podId) + delta;
     }
 }
 

@@ -59,13 +59,7 @@ public static class AprilFoolsMode
 
 public static class Palette
 {
-    public static readonly Color[] PlayerColors =
-    {
-        new Color(0.78f, 0.07f, 0.07f), new Color(0.07f, 0.18f, 0.82f), new Color(0.07f, 0.5f, 0.18f),
-        new Color(0.93f, 0.33f, 0.73f), new Color(0.94f, 0.49f, 0.05f), new Color(0.96f, 0.96f, 0.34f),
-        new Color(0.25f, 0.28f, 0.31f), new Color(0.84f, 0.88f, 0.94f), new Color(0.42f, 0.18f, 0.74f),
-        new Color(0.44f, 0.29f, 0.12f), new Color(0.22f, 1f, 0.87f), new Color(0.31f, 0.94f, 0.22f)
-    };
+    public static readonly Color[] PlayerColors = Enumerable.Range(0, 12).Select(i => new Color(i / 12f, 1f - i / 12f, 0.5f)).ToArray();
 }
 
 public class GameOptions
@@ -152,11 +146,8 @@ public class GameManager : InnerNetObject
         var client = AmongUsClient.Instance;
         if (!client || !client.AmHost || !client.IsGameStarted || !GameData.Instance)
             return;
-        lock (client.allClients)
-        {
-            if (client.allClients.Any(c => !c.IsReady))
-                return;
-        }
+        if (client.allClients.Any(c => !c.IsReady))
+            return;
         var players = GameData.Instance.AllPlayers;
         if (players.Count == 0 || players.Any(p => p.Role == null))
             return;

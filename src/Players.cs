@@ -15,8 +15,7 @@ public class GameData : InnerNetObject
         get
         {
             var client = AmongUsClient.Instance;
-            lock (client.allObjects)
-                return client.allObjects.OfType<NetworkedPlayerInfo>().Where(p => p && client.FindClientById(p.ClientId) != null).ToList();
+            return client.allObjects.OfType<NetworkedPlayerInfo>().Where(p => p && client.FindClientById(p.ClientId) != null).ToList();
         }
     }
 
@@ -38,13 +37,10 @@ public class GameData : InnerNetObject
     public void RemoveDisconnectedPlayers()
     {
         var client = AmongUsClient.Instance;
-        lock (client.allObjects)
+        foreach (var player in client.allObjects.OfType<NetworkedPlayerInfo>().Where(p => client.FindClientById(p.ClientId) == null).ToList())
         {
-            foreach (var player in client.allObjects.OfType<NetworkedPlayerInfo>().Where(p => client.FindClientById(p.ClientId) == null).ToList())
-            {
-                client.allObjects.Remove(player);
-                Destroy(player.gameObject);
-            }
+            client.allObjects.Remove(player);
+            Destroy(player.gameObject);
         }
     }
 
@@ -85,11 +81,7 @@ public class NetworkedPlayerInfo : InnerNetObject
     public class PlayerOutfit
     {
         public int ColorId;
-        public string HatId = "";
-        public string SkinId = "";
-        public string PetId = "";
-        public string VisorId = "";
-        public string NamePlateId = "";
+        public string HatId, SkinId, PetId, VisorId, NamePlateId;
     }
 
     public byte PlayerId;

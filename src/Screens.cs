@@ -60,10 +60,7 @@ public class DisconnectPopup : DestroyableSingleton<DisconnectPopup>
 
     public void Show()
     {
-        var reason = AmongUsClient.Instance.LastDisconnectReason;
-        Text = reason == DisconnectReasons.NotAuthorized ? "You need an online account to play online."
-            : reason == DisconnectReasons.IntentionalLeaving ? "You left too many matches early and can't play online for a while."
-            : "You disconnected: " + reason;
+        Text = "Disconnected: " + AmongUsClient.Instance.LastDisconnectReason;
         Debug.Log(Text);
     }
 }

@@ -12,7 +12,6 @@ public class EOSManager : DestroyableSingleton<EOSManager>
     public string ProductUserId;
     public string FriendCode;
     public bool HasOnlineAccount = true;
-    public bool FreechatAllowed = true;
 
     // Signs in at once as a new account of this player.
     public override void Awake()
@@ -28,7 +27,7 @@ public class EOSManager : DestroyableSingleton<EOSManager>
             yield return null;
     }
 
-    public bool IsFreechatAllowed() => FreechatAllowed;
+    public bool IsFreechatAllowed() => HasOnlineAccount;
 }
 
 public class AccountManager : DestroyableSingleton<AccountManager>

@@ -64,7 +64,7 @@ namespace AmongUs.Data.Player
         public int XpForNextLevel;
         public Dictionary<StatID, int> Stats = new Dictionary<StatID, int>();
 
-        public int GetStat(StatID stat) => this.Stats.TryGetValue(stat, out int value) ? value : 0;
+        public int GetStat(StatID stat) => Stats.TryGetValue(stat, out int value) ? value : 0;
 
         public void SaveStats() => DataManager.Player.Save();
     }
@@ -79,7 +79,7 @@ namespace AmongUs.Data.Player
         public float BanPoints;
         public DateTime PreviousGameStartDate = DateTime.MinValue;
 
-        public bool IsBanned => this.BanPoints >= BanThreshold && DateTime.UtcNow < this.PreviousGameStartDate.AddMinutes(this.BanPoints * BanMinutesPerPoint);
+        public bool IsBanned => BanPoints >= BanThreshold && DateTime.UtcNow < PreviousGameStartDate.AddMinutes(BanPoints * BanMinutesPerPoint);
     }
 
     public class StoreData

@@ -47,7 +47,7 @@ namespace InnerNet
             SceneManager.activeSceneChanged += (from, to) =>
             {
                 if (this && GameState != GameStates.NotJoined)
-                    Send(Tags.SceneChange, w => w.Write(to.name));
+                    Send(Tags.SceneChange, to.name);
             };
         }
 
@@ -70,9 +70,9 @@ namespace InnerNet
             if (!connected)
                 yield break;
             if (mode == MatchMakerModes.HostAndClient)
-                Send(Tags.HostGame, w => Write(w, options.MapId, options.NumImpostors, (byte)options.GameMode, (byte)DataManager.Settings.Multiplayer.ChatMode, NetworkMode != NetworkModes.OnlineGame));
+                Send(Tags.HostGame, options.MapId, options.NumImpostors, (byte)options.GameMode, (byte)DataManager.Settings.Multiplayer.ChatMode, NetworkMode != NetworkModes.OnlineGame);
             else
-                Send(Tags.JoinGame, w => w.Write(GameId));
+                Send(Tags.JoinGame, GameId);
         }
 
         public IEnumerator CoConnect(string matchmakerToken)
@@ -83,7 +83,7 @@ namespace InnerNet
             var s = socket = new UdpClient();
             s.Connect(address, port);
             new Thread(() => Receive(s)) { IsBackground = true }.Start();
-            Send(Tags.Hello, w => Write(w, matchmakerToken ?? "", DataManager.Player.Customization.Name, EOSManager.Instance.FriendCode, EOSManager.Instance.ProductUserId));
+            Send(Tags.Hello, matchmakerToken ?? "", DataManager.Player.Customization.Name, EOSManager.Instance.FriendCode, EOSManager.Instance.ProductUserId);
             while (!connected && socket == s)
                 yield return null;
         }
@@ -120,6 +120,8 @@ namespace InnerNet
             foreach (dynamic value in values)
                 w.Write(value);
         }
+
+        private void Send(Tags tag, params object[] values) => Send(tag, w => Write(w, values));
 
         private void Send(Tags tag, Action<BinaryWriter> write)
         {
@@ -166,23 +168,20 @@ namespace InnerNet
                     Debug.LogException(e, this);
                 }
             }
-            lock (allObjects)
+            foreach (var obj in allObjects.Where(o => o && o.dirty).ToList())
             {
-                foreach (var obj in allObjects.Where(o => o && o.dirty).ToList())
+                obj.dirty = false;
+                Send(Tags.Data, w =>
                 {
-                    obj.dirty = false;
-                    Send(Tags.Data, w =>
-                    {
-                        Write(w, -1, obj.NetId);
-                        obj.Serialize(w);
-                    });
-                }
+                    Write(w, -1, obj.NetId);
+                    obj.Serialize(w);
+                });
             }
         }
 
         private void Handle(BinaryReader r)
         {
-            var json = new JsonSerializerOptions { IncludeFields = true };
+            var json = HttpMatchmakerManager.Json;
             switch ((Tags)r.ReadByte())
             {
                 case Tags.Hello:
@@ -196,7 +195,7 @@ namespace InnerNet
                     GameId = r.ReadInt32();
                     Debug.Log($"Game created: {GameCode.IntToGameName(GameId)} ({GameId})");
                     OnGameCreated(GameCode.IntToGameName(GameId));
-                    Send(Tags.JoinGame, w => w.Write(GameId));
+                    Send(Tags.JoinGame, GameId);
                     break;
                 case Tags.JoinedGame:
                     GameId = r.ReadInt32();
@@ -207,19 +206,15 @@ namespace InnerNet
                     options.MapId = r.ReadByte();
                     options.NumImpostors = r.ReadInt32();
                     options.GameMode = (GameModes)r.ReadByte();
-                    lock (allClients)
-                    {
-                        allClients.Clear();
-                        for (int n = r.ReadInt32(); n > 0; n--)
-                            allClients.Add(ClientData.Read(r));
-                    }
+                    allClients.Clear();
+                    for (int n = r.ReadInt32(); n > 0; n--)
+                        allClients.Add(ClientData.Read(r));
                     GameState = GameStates.Joined;
                     OnGameJoined(GameCode.IntToGameName(GameId));
                     break;
                 case Tags.PlayerJoined:
                     var joined = ClientData.Read(r);
-                    lock (allClients)
-                        allClients.Add(joined);
+                    allClients.Add(joined);
                     OnPlayerJoined(joined);
                     break;
                 case Tags.WaitForHost:
@@ -259,8 +254,7 @@ namespace InnerNet
                     var left = FindClientById(r.ReadInt32());
                     var why = (DisconnectReasons)r.ReadByte();
                     int hostId = r.ReadInt32();
-                    lock (allClients)
-                        allClients.Remove(left);
+                    allClients.Remove(left);
                     bool becameHost = hostId == ClientId && !AmHost;
                     HostId = hostId;
                     if (becameHost)
@@ -297,14 +291,12 @@ namespace InnerNet
 
         private InnerNetObject FindObject(int netId)
         {
-            lock (allObjects)
-                return allObjects.Find(o => o && o.NetId == netId);
+            return allObjects.Find(o => o && o.NetId == netId);
         }
 
         private void AddObject(InnerNetObject obj)
         {
-            lock (allObjects)
-                allObjects.Add(obj);
+            allObjects.Add(obj);
             if (!obj.flags.HasFlag(SpawnFlags.IsClientCharacter))
                 return;
             var owner = FindClientById(obj.OwnerId);
@@ -316,8 +308,7 @@ namespace InnerNet
 
         public ClientData FindClientById(int id)
         {
-            lock (allClients)
-                return allClients.Find(c => c.Id == id);
+            return allClients.Find(c => c.Id == id);
         }
 
         public void UpdateCachedClients(ClientData clientData, PlayerControl character)
@@ -347,35 +338,32 @@ namespace InnerNet
 
         public void SendInitialData(int clientId)
         {
-            lock (allObjects)
-                foreach (var obj in allObjects.Where(o => o))
+            foreach (var obj in allObjects.Where(o => o))
                     SendSpawn(obj, clientId);
         }
 
         public void Despawn(InnerNetObject obj)
         {
-            Send(Tags.Despawn, w => Write(w, -1, obj.NetId));
+            Send(Tags.Despawn, -1, obj.NetId);
             Despawned(obj);
         }
 
         private void Despawned(InnerNetObject obj)
         {
-            lock (allObjects)
-                allObjects.Remove(obj);
+            allObjects.Remove(obj);
             Destroy(obj.gameObject);
         }
 
         public void RemoveUnownedObjects()
         {
-            lock (allObjects)
-                foreach (var obj in allObjects.Where(o => !o || (o.OwnerId != -2 && FindClientById(o.OwnerId) == null)).ToList())
+            foreach (var obj in allObjects.Where(o => !o || (o.OwnerId != -2 && FindClientById(o.OwnerId) == null)).ToList())
                     Despawned(obj);
         }
 
         public void RequestGameList()
         {
             if (!ServerManager.Instance.IsHttp)
-                Send(Tags.GetGameList, w => { });
+                Send(Tags.GetGameList);
             else
                 StartCoroutine(HttpMatchmakerManager.Instance.CoFindGames(games =>
                 {
@@ -384,18 +372,18 @@ namespace InnerNet
                 }));
         }
 
-        public void SendStartGame() => Send(Tags.StartGame, w => { });
+        public void SendStartGame() => Send(Tags.StartGame);
 
-        public void SendClientReady() => Send(Tags.Ready, w => { });
+        public void SendClientReady() => Send(Tags.Ready);
 
-        public void SendLateRejection(int clientId, DisconnectReasons reason) => Send(Tags.LateRejection, w => Write(w, clientId, (byte)reason));
+        public void SendLateRejection(int clientId, DisconnectReasons reason) => Send(Tags.LateRejection, clientId, (byte)reason);
 
-        public void SetActivePodType(string podType) => Send(Tags.SetActivePodType, w => w.Write(podType));
+        public void SetActivePodType(string podType) => Send(Tags.SetActivePodType, podType);
 
         public void SendEndGame(GameOverReason reason)
         {
             GameState = GameStates.Ended;
-            Send(Tags.EndGame, w => Write(w, (byte)reason, false));
+            Send(Tags.EndGame, (byte)reason, false);
         }
 
         public void DisconnectInternal(DisconnectReasons reason, string stringReason)
@@ -405,15 +393,13 @@ namespace InnerNet
             LastDisconnectReason = reason;
             ClientId = HostId = -1;
             GameState = GameStates.NotJoined;
-            lock (allClients)
-                allClients.Clear();
-            lock (allObjects)
-                allObjects.Clear();
+            allClients.Clear();
+            allObjects.Clear();
         }
 
         private void CloseSocket()
         {
-            Send(Tags.Disconnect, w => { });
+            Send(Tags.Disconnect);
             socket?.Close();
             socket = null;
         }

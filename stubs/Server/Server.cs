@@ -186,9 +186,7 @@ public class Server
                 bool showAd = r.ReadBoolean();
                 g.Clients.ForEach(o => Send(o, Tags.EndGame, new object[] { overReason, showAd }.Concat(Grants(o)).ToArray()));
                 break;
-            case Tags.Spawn when g != null:
-            case Tags.Data when g != null:
-            case Tags.Despawn when g != null:
+            case var relay when relay >= Tags.Spawn && g != null:
                 int target = r.ReadInt32();
                 g.Clients.Where(o => o != c && (target == -1 || o.Data.Id == target)).ToList().ForEach(o => udp.Send(data, data.Length, o.EndPoint));
                 break;
