@@ -254,11 +254,11 @@ namespace InnerNet
                     var left = FindClientById(r.ReadInt32());
                     var why = (DisconnectReasons)r.ReadByte();
                     int hostId = r.ReadInt32();
-                    allClients.Remove(left);
                     bool becameHost = hostId == ClientId && !AmHost;
                     HostId = hostId;
                     if (becameHost)
                         OnBecomeHost();
+                    allClients.Remove(left);
                     if (left != null)
                         OnPlayerLeft(left, why);
                     break;
