@@ -126,6 +126,7 @@ public static class Program
         {
             for (string line; (line = Console.ReadLine()) != null;)
                 commands.Enqueue(line);
+            commands.Enqueue("quit");
         }) { IsBackground = true }.Start();
         while (true)
         {
