@@ -85,10 +85,7 @@ public class CosmicubeManager : DestroyableSingleton<CosmicubeManager>
     }
 
     // Each cube fills the pod named after it.
-    public CubeData GetCubeDataByID(string cubeId)
-    {
-        return new CubeData { podId = cubeId + "_pod" };
-    }
+    public CubeData GetCubeDataByID(string cubeId) => new CubeData { podId = cubeId + "_pod" };
 }
 
 public class PlayerStorageManager : DestroyableSingleton<PlayerStorageManager>

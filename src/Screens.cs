@@ -119,10 +119,7 @@ public class GameStartManager : DestroyableSingleton<GameStartManager>, IDisconn
             AmongUsClient.Instance.DisconnectHandlers.Add(this);
     }
 
-    public void ResetStartState()
-    {
-        Debug.Log($"Lobby: {AmongUsClient.Instance.allClients.Count} players");
-    }
+    public void ResetStartState() => Debug.Log($"Lobby: {AmongUsClient.Instance.allClients.Count} players");
 
     public void HandleDisconnect(PlayerControl pc, DisconnectReasons reason)
     {
@@ -181,8 +178,6 @@ public class FindAGameManager : MonoBehaviour, IGameListHandler
         Games = response.Games.ToList();
         Debug.Log($"Open games: {totalGames.TotalGames}");
         foreach (var game in Games)
-        {
             Debug.Log($"  {GameCode.IntToGameName(game.GameId)} ({game.GameId}) at {game.IPString}:{game.Port}, {game.QuickChat}");
-        }
     }
 }

@@ -65,15 +65,9 @@ namespace Assets.CoreScripts
     {
         public void Init() => Debug.Log("[Telemetry] Init");
 
-        public void StartGame(bool amHost, int playerCount, int impostors, NetworkModes mode, int gamesAsImpostor, int gamesStarted, int crewmateStreak)
-        {
-            Debug.Log($"[Telemetry] StartGame host={amHost} players={playerCount} impostors={impostors} mode={mode}");
-        }
+        public void StartGame(bool amHost, int playerCount, int impostors, NetworkModes mode, int gamesAsImpostor, int gamesStarted, int crewmateStreak) => Debug.Log($"[Telemetry] StartGame host={amHost} players={playerCount} impostors={impostors} mode={mode}");
 
-        public void StartGameCosmetics(int colorId, string hatId, string skinId, string petId, string visorId, string namePlateId)
-        {
-            Debug.Log($"[Telemetry] Cosmetics color={colorId}");
-        }
+        public void StartGameCosmetics(int colorId, string hatId, string skinId, string petId, string visorId, string namePlateId) => Debug.Log($"[Telemetry] Cosmetics color={colorId}");
 
         public void EndGame(GameOverReason reason) => Debug.Log("[Telemetry] EndGame " + reason);
     }
@@ -82,15 +76,9 @@ namespace Assets.CoreScripts
     {
         public class AnalyticsService
         {
-            public void StartGame(NetworkedPlayerInfo localPlayer, int playerCount, int impostors, NetworkModes mode, MapNames map, GameModes gameMode, string roomCode, string region, GameOptions options, List<NetworkedPlayerInfo> players)
-            {
-                Debug.Log($"[Analytics] StartGame {roomCode} {map} players={playerCount} region={region}");
-            }
+            public void StartGame(NetworkedPlayerInfo localPlayer, int playerCount, int impostors, NetworkModes mode, MapNames map, GameModes gameMode, string roomCode, string region, GameOptions options, List<NetworkedPlayerInfo> players) => Debug.Log($"[Analytics] StartGame {roomCode} {map} players={playerCount} region={region}");
 
-            public void EndGame(float durationInSeconds, GameOverReason reason, List<NetworkedPlayerInfo> players)
-            {
-                Debug.Log($"[Analytics] EndGame {reason} after {durationInSeconds:0.0} s");
-            }
+            public void EndGame(float durationInSeconds, GameOverReason reason, List<NetworkedPlayerInfo> players) => Debug.Log($"[Analytics] EndGame {reason} after {durationInSeconds:0.0} s");
         }
 
         public AnalyticsService Analytics = new AnalyticsService();

@@ -35,10 +35,7 @@ namespace InnerNet
         public bool IsBeingCreated;
         public PlayerControl Character;
 
-        public static ClientData Read(BinaryReader reader)
-        {
-            return new ClientData { Id = reader.ReadInt32(), PlayerName = reader.ReadString(), FriendCode = reader.ReadString(), ProductUserId = reader.ReadString() };
-        }
+        public static ClientData Read(BinaryReader reader) => new ClientData { Id = reader.ReadInt32(), PlayerName = reader.ReadString(), FriendCode = reader.ReadString(), ProductUserId = reader.ReadString() };
 
         public void Write(BinaryWriter writer)
         {

@@ -81,15 +81,9 @@ public class Server
         }
     }
 
-    private HttpMatchmakerManager.FindGamesListFilteredResponse GameList()
-    {
-        return new HttpMatchmakerManager.FindGamesListFilteredResponse { Games = games.Values.Where(g => !g.Started && !g.Ended && g.Clients.Any(c => c.Data.Id == g.HostId)).Select(Listing).ToArray() };
-    }
+    private HttpMatchmakerManager.FindGamesListFilteredResponse GameList() => new HttpMatchmakerManager.FindGamesListFilteredResponse { Games = games.Values.Where(g => !g.Started && !g.Ended && g.Clients.Any(c => c.Data.Id == g.HostId)).Select(Listing).ToArray() };
 
-    private GameListing Listing(Game game)
-    {
-        return new GameListing { GameId = game.Id, IPString = "127.0.0.1", Port = udpPort, QuickChat = (QuickChatModes)game.Chat };
-    }
+    private GameListing Listing(Game game) => new GameListing { GameId = game.Id, IPString = "127.0.0.1", Port = udpPort, QuickChat = (QuickChatModes)game.Chat };
 
     private void ReceiveLoop()
     {
