@@ -125,6 +125,18 @@ public class ClientTests : IDisposable
         return host;
     }
 
+    // A raw peer in the game the client hosts: why the server disconnects it after the command.
+    private DisconnectReasons PeerRejectedAfter(string command, string scene)
+    {
+        Boot();
+        Create();
+        using var peer = new Peer();
+        peer.Join(client.GameId, scene);
+        Until(() => client.allClients.Count == 2);
+        Run(command);
+        return (DisconnectReasons)peer.Expect(Tags.Disconnect).ReadByte();
+    }
+
     [Fact]
     public void Job20_OneClientSurvivesSceneLoadsAndEachChangeCleansUp()
     {
@@ -282,16 +294,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job7_HostRejectsClientThatIsNotReady()
-    {
-        Boot();
-        Create();
-        using var peer = new Peer();
-        peer.Join(client.GameId);
-        Until(() => GameData.Instance.PlayerCount == 2);
-        Run("start");
-        Assert.Equal(DisconnectReasons.ClientTimeout, (DisconnectReasons)peer.Expect(Tags.Disconnect).ReadByte());
-    }
+    public void Job7_HostRejectsClientThatIsNotReady() => Assert.Equal(DisconnectReasons.ClientTimeout, PeerRejectedAfter("start", "OnlineGame"));
 
     [Fact]
     public void Job7_ClientWithoutShipExitsWithError()
@@ -406,16 +409,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job14_KickRejectsPlayersWithoutCharacter()
-    {
-        Boot();
-        Create();
-        using var peer = new Peer();
-        peer.Join(client.GameId, null);
-        Until(() => client.allClients.Count == 2);
-        Run("kick");
-        Assert.Equal(DisconnectReasons.Error, (DisconnectReasons)peer.Expect(Tags.Disconnect).ReadByte());
-    }
+    public void Job14_KickRejectsPlayersWithoutCharacter() => Assert.Equal(DisconnectReasons.Error, PeerRejectedAfter("kick", null));
 
     [Fact]
     public void Job16_FreeplayPutsPlayerAtTutorialStart()
