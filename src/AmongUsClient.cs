@@ -821,11 +821,11 @@ public class AmongUsClient : InnerNetClient
         // Missing grant results fall back to defaults, so the cached values for the end screen are
         // never null.
         ProgressionManager.XpGrantResult xpGrantResult = endGameResult.XpGrantResult ?? ProgressionManager.XpGrantResult.Default();
-        ProgressionManager.CurrencyGrantResult currencyGrantResult = endGameResult.BeansGrantResult ?? ProgressionManager.CurrencyGrantResult.Default();
-        ProgressionManager.CurrencyGrantResult currencyGrantResult2 = endGameResult.PodsGrantResult ?? ProgressionManager.CurrencyGrantResult.Default();
+        ProgressionManager.CurrencyGrantResult beansGrantResult = endGameResult.BeansGrantResult ?? ProgressionManager.CurrencyGrantResult.Default();
+        ProgressionManager.CurrencyGrantResult podsGrantResult = endGameResult.PodsGrantResult ?? ProgressionManager.CurrencyGrantResult.Default();
         EndGameResult.CachedXpGrantResult = xpGrantResult;
-        EndGameResult.CachedBeansGrantResult = currencyGrantResult;
-        EndGameResult.CachedPodsGrantResult = currencyGrantResult2;
+        EndGameResult.CachedBeansGrantResult = beansGrantResult;
+        EndGameResult.CachedPodsGrantResult = podsGrantResult;
         if (endGameResult.XpGrantResult!= null)
         {
             DataManager.Player.Stats.Xp = endGameResult.XpGrantResult.OldXpAmount + endGameResult.XpGrantResult.GrantedXp;
@@ -845,10 +845,10 @@ public class AmongUsClient : InnerNetClient
             }
         }
         DataManager.Player.Save();
-        DestroyableSingleton<InventoryManager>.Instance.ChangePodCount(currencyGrantResult2.PodId, (int)currencyGrantResult2.GrantedPodsWithMultiplierApplied);
+        DestroyableSingleton<InventoryManager>.Instance.ChangePodCount(podsGrantResult.PodId, (int)podsGrantResult.GrantedPodsWithMultiplierApplied);
         // Beans are credited from the field named GrantedPodsWithMultiplierApplied on the beans
         // result.
-        DestroyableSingleton<InventoryManager>.Instance.UnusedBeans += (int)currencyGrantResult.GrantedPodsWithMultiplierApplied;
+        DestroyableSingleton<InventoryManager>.Instance.UnusedBeans += (int)beansGrantResult.GrantedPodsWithMultiplierApplied;
         for (int i = 0; i < GameData.Instance.PlayerCount; i++)
         {
             NetworkedPlayerInfo networkedPlayerInfo = GameData.Instance.AllPlayers[i];
