@@ -437,7 +437,6 @@ public class AmongUsClient : InnerNetClient
         // Host waits for every other client to report ready. A client still not ready once the
         // timeout has passed is rejected, marked ready so it no longer blocks the loop, and
         // treated as having left.
-        var timer = 0f;
         var start = DateTime.Now;
         while (true)
         {
@@ -445,7 +444,6 @@ public class AmongUsClient : InnerNetClient
 
             var timeOut = MAX_CLIENT_WAIT_SECONDS;
             var elapsed = (DateTime.Now - start).TotalSeconds;
-            timer = (float)elapsed;
             // The Fungle and Airship maps get 15 seconds instead of 10, giving clients more time
             // to load those ships.
             if (GameOptionsManager.Instance.CurrentGameOptions.MapId == (byte)MapNames.Fungle || GameOptionsManager.Instance.CurrentGameOptions.MapId == (byte)MapNames.Airship) {
@@ -542,7 +540,7 @@ public class AmongUsClient : InnerNetClient
             if (timer > 1f && timer < timeOut)
             {
                 DestroyableSingleton<LoadingBarManager>.Instance.ToggleLoadingBar(true);
-                DestroyableSingleton<LoadingBarManager>.Instance.SetLoadingPercent((float)timer / timeOut * 100f, StringNames.LoadingBarGameStart);
+                DestroyableSingleton<LoadingBarManager>.Instance.SetLoadingPercent(timer / timeOut * 100f, StringNames.LoadingBarGameStart);
             }
 
             yield return null;
@@ -781,7 +779,6 @@ public class AmongUsClient : InnerNetClient
         DataManager.Player.Ban.BanPoints -= 1.5f;
         DataManager.Player.Ban.PreviousGameStartDate = DateTime.MinValue;
         var gameOverReason = endGameResult.GameOverReason;
-        var showAd = endGameResult.ShowAd;
         // Only persistent disconnect handlers survive into the next match.
         this.DisconnectHandlers.RemoveAll((IDisconnectHandler handler) =>
         {
@@ -816,7 +813,7 @@ public class AmongUsClient : InnerNetClient
         }
         GameData.OnGameEnd();
         EndGameResult.CachedGameOverReason = gameOverReason;
-        EndGameResult.CachedShowAd = showAd;
+        EndGameResult.CachedShowAd = endGameResult.ShowAd;
         GameManager.Instance.DidHumansWin(gameOverReason);
         // Missing grant results fall back to defaults, so the cached values for the end screen are
         // never null.
@@ -1134,7 +1131,7 @@ public class AmongUsClient : InnerNetClient
         playerControl.Puid = clientData.ProductUserId;
         clientData.Character = playerControl;
         this.UpdateCachedClients(clientData, clientData.Character);
-        if ((bool) ShipStatus.Instance)
+        if (ShipStatus.Instance)
         {
             // Passing the palette size as the player count spreads spawn positions as if the room
             // were full.
