@@ -138,7 +138,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job20_OneClientSurvivesSceneLoadsAndEachChangeCleansUp()
+    public void OneClientSurvivesSceneLoadsAndEachChangeCleansUp()
     {
         Boot();
         var second = new GameObject().AddComponent<AmongUsClient>();
@@ -154,7 +154,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job15_CheckOnlinePermissions()
+    public void CheckOnlinePermissions()
     {
         Boot();
         var ban = DataManager.Player.Ban;
@@ -178,7 +178,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job1_HostOnlineGameWithServerGivenPlayerId()
+    public void HostOnlineGameWithServerGivenPlayerId()
     {
         Boot();
         Create();
@@ -188,7 +188,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job2_JoinByCodeOrBackToEnterCode()
+    public void JoinByCodeOrBackToEnterCode()
     {
         Boot();
         Run("join 1");
@@ -202,7 +202,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job3_JoinListedGameOnlyWithToken()
+    public void JoinListedGameOnlyWithToken()
     {
         using var host = new Peer();
         int id = host.Host();
@@ -217,7 +217,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job4_FindGameInfoThenJoinWithItsChatMode()
+    public void FindGameInfoThenJoinWithItsChatMode()
     {
         using var host = new Peer();
         int id = host.Host(QuickChatModes.QuickChatOnly);
@@ -232,7 +232,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job5_GameBrowserListsOpenGames()
+    public void GameBrowserListsOpenGames()
     {
         using var host = new Peer();
         int id = host.Host();
@@ -243,7 +243,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job18_UdpOnlyServer()
+    public void UdpOnlyServer()
     {
         using var host = new Peer();
         int id = host.Host();
@@ -259,7 +259,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job6_StartAsHostSpawnsShipRolesTasksAndBanPoint()
+    public void StartAsHostSpawnsShipRolesTasksAndBanPoint()
     {
         Boot("--flip-skeld");
         Create();
@@ -272,7 +272,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job6_StartAsClientWithRealHost()
+    public void StartAsClientWithRealHost()
     {
         string dir = Path.GetDirectoryName(typeof(Program).Assembly.Location);
         var start = new ProcessStartInfo("dotnet", $"{dir}/Example.dll --name Host --data {data}host --udp 24023 --http 24024") { RedirectStandardInput = true, RedirectStandardOutput = true };
@@ -294,10 +294,10 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job7_HostRejectsClientThatIsNotReady() => Assert.Equal(DisconnectReasons.ClientTimeout, PeerRejectedAfter("start", "OnlineGame"));
+    public void HostRejectsClientThatIsNotReady() => Assert.Equal(DisconnectReasons.ClientTimeout, PeerRejectedAfter("start", "OnlineGame"));
 
     [Fact]
-    public void Job7_ClientWithoutShipExitsWithError()
+    public void ClientWithoutShipExitsWithError()
     {
         Boot();
         using var host = JoinRawHostWithPlayer();
@@ -306,7 +306,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job19_RejectedByHostLeavesTheGame()
+    public void RejectedByHostLeavesTheGame()
     {
         Boot();
         using var host = JoinRawHostWithPlayer();
@@ -317,7 +317,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job8_EndOfMatchBookkeepingWithAndWithoutLevelUp()
+    public void EndOfMatchBookkeepingWithAndWithoutLevelUp()
     {
         Boot();
         PlayMatch();
@@ -335,7 +335,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job9_ExitSavesAndReturnsToOnlineMenu()
+    public void ExitSavesAndReturnsToOnlineMenu()
     {
         Boot();
         Create();
@@ -346,7 +346,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job10_HostMakesJoinerOnceAndCleansUpWhenItLeaves()
+    public void HostMakesJoinerOnceAndCleansUpWhenItLeaves()
     {
         Boot();
         Create();
@@ -364,7 +364,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job11_ModdedHostGivesIdsAndRejectsAFullRoom()
+    public void ModdedHostGivesIdsAndRejectsAFullRoom()
     {
         Boot("--udp", "24033", "--http", "24034");
         Create();
@@ -377,7 +377,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job12_ClientBecomesHostMakesItsPlayerAndStarts()
+    public void ClientBecomesHostMakesItsPlayerAndStarts()
     {
         Boot();
         var host = new Peer();
@@ -390,7 +390,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job13_WaitForHostUntilItComesBack()
+    public void WaitForHostUntilItComesBack()
     {
         var host = new Peer(puid: "host");
         int id = host.Host();
@@ -409,10 +409,10 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job14_KickRejectsPlayersWithoutCharacter() => Assert.Equal(DisconnectReasons.Error, PeerRejectedAfter("kick", null));
+    public void KickRejectsPlayersWithoutCharacter() => Assert.Equal(DisconnectReasons.Error, PeerRejectedAfter("kick", null));
 
     [Fact]
-    public void Job16_FreeplayPutsPlayerAtTutorialStart()
+    public void FreeplayPutsPlayerAtTutorialStart()
     {
         Boot();
         Run("freeplay");
@@ -424,7 +424,7 @@ public class ClientTests : IDisposable
     }
 
     [Fact]
-    public void Job17_LocalGameBroadcastsUntilStart()
+    public void LocalGameBroadcastsUntilStart()
     {
         using var listener = new UdpClient(new IPEndPoint(IPAddress.Loopback, 24025));
         string last = null;
