@@ -339,7 +339,7 @@ namespace InnerNet
         public void SendInitialData(int clientId)
         {
             foreach (var obj in allObjects.Where(o => o))
-                    SendSpawn(obj, clientId);
+                SendSpawn(obj, clientId);
         }
 
         public void Despawn(InnerNetObject obj)
@@ -357,7 +357,7 @@ namespace InnerNet
         public void RemoveUnownedObjects()
         {
             foreach (var obj in allObjects.Where(o => !o || (o.OwnerId != -2 && FindClientById(o.OwnerId) == null)).ToList())
-                    Despawned(obj);
+                Despawned(obj);
         }
 
         public void RequestGameList()
